@@ -57,9 +57,9 @@ public class CamStickControl : MonoBehaviour
 			return;
 
 
-		// The two thresholds form a hysteresis band: between -15 and 25 fps the previous choice is
+		// The two thresholds form a hysteresis band: between 15 and 25 fps the previous choice is
 		// kept, so the stick mode does not flip every frame near one limit.
-		if (ctx.fps <= -15) { useNewStick = false; }
+		if (ctx.fps <= 15) { useNewStick = false; }
 		if (ctx.fps > 25) { useNewStick = true; }
 
 		if (Context.noStart) return;

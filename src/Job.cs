@@ -99,9 +99,9 @@ public class Job : ThreadedJob
 							if (j == 0)
 							{
 								Debug.Log("Line#="+i+" skipped  line=" + lines[i]);
-								// A list entry that starts with "/" stops the whole list, not just
-								// that line.
-								break;
+								// A list entry that starts with "/" has no host part; only that
+								// line is skipped.
+								continue;
 							}
 							
 						    string[] zipFileCont = null;
@@ -247,6 +247,8 @@ public class Job : ThreadedJob
 		ZipFile zf = new ZipFile(zipFileName);
 		try
 		{
+			fileNames = new string[zf.Count];
+			int n = 0;
 			// Every entry is checked before anything is extracted, so one bad path refuses the
 			// whole archive and no file is written.
 			foreach (ZipEntry entry in zf)
@@ -256,6 +258,7 @@ public class Job : ThreadedJob
 					Debug.Log("Job: Unzip rejected entry " + entry.Name);
 					return null;
 				}
+				fileNames[n++] = entry.Name;
 			}
 		}
 		finally
@@ -264,7 +267,7 @@ public class Job : ThreadedJob
 		}
 		FastZip fz = new FastZip();
 		fz.CreateEmptyDirectories = true;
-		fileNames = fz.ExtractZip(zipFileName, path, null);
+		fz.ExtractZip(zipFileName, path, null);
 
 		return fileNames;
 

@@ -55,14 +55,13 @@ public class MyObjLoader
     }
 
     /// <summary>
-    /// Bakes the inverse of go's world matrix into go's own mesh, then resets its local transform.
-    /// Only go's MeshFilter changes; children are untouched.
+    /// Bakes go's world matrix into go's own mesh, then resets its local transform, so the
+    /// geometry stays where it was. Only go's MeshFilter changes; children are untouched.
     /// </summary>
     public void setTransformDefaults(GameObject go)
     {
         Matrix4x4 m = go.transform.localToWorldMatrix;
-        Matrix4x4 i = m.inverse;
-        transformObjMesh(i, go);
+        transformObjMesh(m, go);
         go.transform.localRotation = Quaternion.identity;
         go.transform.localPosition = new Vector3(0, 0, 0);
         go.transform.localScale = new Vector3(1, 1, 1);
