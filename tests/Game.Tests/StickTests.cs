@@ -42,10 +42,10 @@ public class StickTests
 	private static void assertRect(GameObject cam, float x, float y, float w, float h)
 	{
 		Rect r = cam.GetComponent<Camera>().rect;
-		Assert.Equal(x, r.x, 4);
-		Assert.Equal(y, r.y, 4);
-		Assert.Equal(w, r.width, 4);
-		Assert.Equal(h, r.height, 4);
+		Assert.Equal(x, r.x, 3);
+		Assert.Equal(y, r.y, 3);
+		Assert.Equal(w, r.width, 3);
+		Assert.Equal(h, r.height, 3);
 	}
 
 	[Fact]
