@@ -142,12 +142,6 @@ namespace UnityEngine
 			properties[name] = value;
 		}
 
-		public float GetFloat(string name)
-		{
-			object f;
-			return properties.TryGetValue(name, out f) ? (float)f : 0;
-		}
-
 		public void SetInt(string name, int value)
 		{
 			SetFloat(name, value);
