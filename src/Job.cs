@@ -61,7 +61,7 @@ public class Job : ThreadedJob
 				zipFileName = url.Substring(j + 1);
 				Debug.Log("url=" + url + " zipName=" + zipFileName);
 			}
-			// Throws for names shorter than 4 characters; the outer catch swallows this and
+			// Throws for names shorter than 4 characters; the outer catch logs this and
 			// retCode stays 1.
 			string ending = zipFileName.Substring(zipFileName.Length - 4).ToLower();
 			if (ending == ".zip")
@@ -111,10 +111,17 @@ public class Job : ThreadedJob
 									urx = words[0].Substring(0, j);
 									zipName = words[0].Substring(j + 1);
 									Debug.Log("loading url1=" + urx + " zipName1=" + zipName);
-									zipFileCont = loadZip(urx, zipName);
+									try
+									{
+										zipFileCont = loadZip(urx, zipName);
+									}
+									catch (Exception err)
+									{
+										Debug.Log("Line#=" + i + " failed " + err.Message);
+									}
 									retCode = 0;
 								if (zipFileCont == null) {
-										return;
+										continue;
 								}
 
 								int pathInd = - 1;
@@ -177,7 +184,8 @@ public class Job : ThreadedJob
 		}
 		catch (Exception err)
 		{
-
+			Debug.Log("Job: ThreadFunction exception " + err);
+			logData = err.ToString();
 		}
 
 		return;
@@ -203,7 +211,16 @@ public class Job : ThreadedJob
 			if (!File.Exists(path + zipFileName))
 				readWebFile(url + "/" + zipFileName, path + zipFileName);
 			
-			dirFileName = Unzip(path, path + zipFileName);
+			try
+			{
+				dirFileName = Unzip(path, path + zipFileName);
+			}
+			catch (Exception)
+			{
+				// An unreadable zip is deleted, so that a later run downloads it again.
+				FileUtils.DeleteFile(path, string.Empty, zipFileName);
+				throw;
+			}
 
 			if (dirFileName!=null) Debug.Log("Job: loadZip ret dirFileName=" + dirFileName.Length);
 			if (dirFileName == null) Debug.Log("Job: loadZip ret dirFileName is null");
@@ -313,6 +330,9 @@ public class Job : ThreadedJob
 		catch (Exception ex)
 		{
 			Debug.Log("readWebFile Exception " + ex.Message);
+			// A partial file is not left behind to be unzipped or reused.
+			File.Delete(destinationFileName);
+			throw;
 		}
 	}//end readWebFile
 

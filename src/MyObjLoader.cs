@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System;
 
@@ -181,8 +182,8 @@ public class MyObjLoader
         if (p > 0)
         { //insert new node
             GameObject ob = new GameObject();
-            ob.transform.localPosition = go.transform.localPosition;
-            ob.transform.localRotation = go.transform.localRotation;
+            ob.transform.localPosition = go.transform.localToWorldMatrix.GetColumn(3);
+            ob.transform.localRotation = QuaternionFromMatrix(go.transform.localToWorldMatrix);
             ob.transform.localScale = go.transform.localScale;
             ob.name = go.name.Substring(0, p) + "_rot";
             //collect children from go
@@ -204,8 +205,8 @@ public class MyObjLoader
                 // A _mov node without children still gets an "_empty" placeholder under its _rot
                 // node.
                 GameObject c = new GameObject();
-                c.transform.localPosition = go.transform.localPosition;
-                c.transform.localRotation = go.transform.localRotation;
+                c.transform.localPosition = go.transform.localToWorldMatrix.GetColumn(3);
+                c.transform.localRotation = QuaternionFromMatrix(go.transform.localToWorldMatrix);
                 c.transform.localScale = go.transform.localScale;
                 c.transform.parent = ob.transform;
                 c.name = "_empty";
@@ -340,7 +341,7 @@ public class MyObjLoader
             if (adjVert == null) return;
             for (int i = 0; i < adjVert.Length; i++)
             {
-                adjVert[i] = m.MultiplyPoint(adjVert[i]);
+                adjVert[i] = m.MultiplyVector(adjVert[i]);
             }
             mf.sharedMesh.normals = adjVert;
         }
@@ -366,7 +367,7 @@ public class MyObjLoader
             if (adjVert == null) return;
             for (int i = 0; i < adjVert.Length; i++)
             {
-                adjVert[i] = m.MultiplyPoint(adjVert[i]);
+                adjVert[i] = m.MultiplyVector(adjVert[i]);
             }
             mf.sharedMesh.normals = adjVert;
         }
@@ -629,11 +630,11 @@ public class MyObjLoader
 
     private Vector3 ParseVectorFromCMPS(string[] cmps)
     {
-        float x = float.Parse(cmps[1]);
-        float y = float.Parse(cmps[2]);
-        if (cmps.Length == 4)
+        float x = float.Parse(cmps[1], CultureInfo.InvariantCulture);
+        float y = float.Parse(cmps[2], CultureInfo.InvariantCulture);
+        if (cmps.Length >= 4)
         {
-            float z = float.Parse(cmps[3]);
+            float z = float.Parse(cmps[3], CultureInfo.InvariantCulture);
             Vector3 vector = new Vector3(x, y, z);
             if (convertLeftHanded) vector.z = -vector.z;
             return vector;
@@ -643,9 +644,9 @@ public class MyObjLoader
 
     private Color ParseColorFromCMPS(string[] cmps, float scalar = 1f)
     {
-        float r = float.Parse(cmps[1]) * scalar;
-        float g = float.Parse(cmps[2]) * scalar;
-        float b = float.Parse(cmps[3]) * scalar;
+        float r = float.Parse(cmps[1], CultureInfo.InvariantCulture) * scalar;
+        float g = float.Parse(cmps[2], CultureInfo.InvariantCulture) * scalar;
+        float b = float.Parse(cmps[3], CultureInfo.InvariantCulture) * scalar;
         return new Color(r, g, b);
     }
 
@@ -737,7 +738,7 @@ public class MyObjLoader
             {
                 // d is opacity. Values below 1 switch the Standard shader to transparent mode:
                 // _Mode 3, alpha blending, no depth writes and render queue 3000.
-                float d = float.Parse(parts[1]);
+                float d = float.Parse(parts[1], CultureInfo.InvariantCulture);
                 if (d < 1.0f)
                 {
                     Color c = currentMaterial.color;
@@ -756,7 +757,7 @@ public class MyObjLoader
             }
             else if (parts[0] == "Ns")
             {
-                float spec = float.Parse(parts[1]);
+                float spec = float.Parse(parts[1], CultureInfo.InvariantCulture);
                 // Ns usually runs 0 to 1000, which maps to glossiness 0 to 1; for example, 250
                 // gives 0.25.
                 spec /= 1000;
@@ -1023,6 +1024,7 @@ public class MyObjLoader
 
             // Vertices are set before SetTriangles, because Unity rejects triangle indices beyond
             // the vertex count.
+            if (finalVerts.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.vertices = finalVerts.ToArray();
             mesh.normals = finalNorms.ToArray();
             mesh.uv = finalUVs.ToArray();

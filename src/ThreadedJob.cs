@@ -51,14 +51,20 @@ public class ThreadedJob
 	virtual protected void OnAbort () { }
 
 	/// <summary>
-	/// Runs on the worker thread. IsDone is set even after an exception, but an exception escaping
-	/// ThreadFunction ends the thread.
+	/// Runs on the worker thread. IsDone is set even after an exception or an abort, which end the
+	/// thread.
 	/// </summary>
 	private void Run()
 	{
-		ThreadFunction();
-		IsDone = true;
-		IsRunning = false;
+		try
+		{
+			ThreadFunction();
+		}
+		finally
+		{
+			IsDone = true;
+			IsRunning = false;
+		}
 	}
 	virtual public void Start()
 	{
@@ -76,7 +82,7 @@ public class ThreadedJob
 	virtual public void Abort()
 	{
 		isAborted = true;
-		m_Thread.Abort();
+		if (m_Thread != null) m_Thread.Abort();
 		OnAbort();
 		IsRunning = false;
 	}

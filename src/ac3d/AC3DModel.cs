@@ -166,6 +166,7 @@ namespace com.evnero.loaders.ac3d
 
 			Mesh mesh = new Mesh();
 			mesh.name = go.name;
+			if (verts.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
 			mesh.vertices = verts.ToArray();
 			mesh.uv = uvs.ToArray();
 			mesh.subMeshCount = subMats.Count;

@@ -52,4 +52,10 @@ namespace UnityEngine.Rendering
 		SrcAlpha = 5,
 		OneMinusSrcAlpha = 10
 	}
+
+	public enum IndexFormat
+	{
+		UInt16,
+		UInt32
+	}
 }

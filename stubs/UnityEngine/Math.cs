@@ -184,6 +184,12 @@ namespace UnityEngine
 			return new Vector3(p.X / p.W, p.Y / p.W, p.Z / p.W);
 		}
 
+		public Vector3 MultiplyVector(Vector3 vector)
+		{
+			N.Vector3 v = N.Vector3.TransformNormal(new N.Vector3(vector.x, vector.y, vector.z), ToNumerics());
+			return new Vector3(v.X, v.Y, v.Z);
+		}
+
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
 		{
 			return FromNumerics(b.ToNumerics() * a.ToNumerics());

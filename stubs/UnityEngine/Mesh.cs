@@ -12,6 +12,9 @@ namespace UnityEngine
 		private Vector2[] uvs = new Vector2[0];
 		private readonly List<int[]> submeshes = new List<int[]>();
 
+		// Kept only; nothing here limits the indices.
+		public Rendering.IndexFormat indexFormat = Rendering.IndexFormat.UInt16;
+
 		// The arrays are copied in and out, as Unity does.
 		public Vector3[] vertices
 		{

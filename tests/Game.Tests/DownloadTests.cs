@@ -117,15 +117,17 @@ public class DownloadTests : IDisposable
 		Assert.Equal(new object[] { "Plane1" }, Models());
 	}
 
-	// The "/" line and both bad zips come before the good one, so ending the list early at any of them fails.
+	// The "/" line, a missing zip, a short name, an unreadable zip and both bad zips come before the good
+	// one, so ending the list early at any of them fails.
 	[Fact]
 	public void ListSkipsBadEntriesAndPrependsToParams()
 	{
+		files["/Broken.zip"] = Encoding.UTF8.GetBytes("not a zip");
 		files["/NoParams.zip"] = Zip("Boat/", null, "Boat/body.ac", "b");
 		files["/RootParams.zip"] = Zip("params.txt", "r", "body.ac", "c", "Car/", null, "Car/car.ac", "c");
 		files["/Plane1.zip"] = Zip("Plane1/", null, "Plane1/params.txt", "old1\nold2", "Plane1/body.ac", "p");
-		files["/models.lst"] = Encoding.UTF8.GetBytes("/x.zip\n" + url + "NoParams.zip\n" + url + "RootParams.zip\n"
-			+ url + "Plane1.zip a b\n");
+		files["/models.lst"] = Encoding.UTF8.GetBytes("/x.zip\n" + url + "Missing.zip\n" + url + "a\n" + url + "Broken.zip\n"
+			+ url + "NoParams.zip\n" + url + "RootParams.zip\n" + url + "Plane1.zip a b\n");
 		Job job = Run("models.lst");
 		Assert.Equal(0f, job.retCode);
 		Assert.False(File.Exists(At("Boat/body.ac")));
@@ -163,17 +165,26 @@ public class DownloadTests : IDisposable
 			job.Start();
 			Assert.True(accept.Wait(10000), "the job never connected");
 			held = accept.Result;
+			// Headers and the first bytes of the zip arrive, the rest never does.
+			byte[] part = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\nPK");
+			held.GetStream().Write(part, 0, part.Length);
+			DateTime end = DateTime.UtcNow.AddSeconds(10);
+			while (!File.Exists(At("Hang.zip")))
+			{
+				Assert.True(DateTime.UtcNow < end, "the zip was never started");
+				Thread.Sleep(5);
+			}
 			job.Abort();
 			Assert.True(job.aborted);
-			// A thread that survived Abort would now see the connection fail, give up and let Finish return true.
-			held.Close();
-			DateTime end = DateTime.UtcNow.AddMilliseconds(300);
-			while (DateTime.UtcNow < end)
+			// The connection stays open, so only a thread that Abort ended lets Finish return true.
+			end = DateTime.UtcNow.AddSeconds(10);
+			while (!job.Finish())
 			{
-				Assert.False(job.Finish());
+				Assert.True(DateTime.UtcNow < end, "the aborted job never ended");
 				Thread.Sleep(5);
 			}
 			Assert.Equal(new object[] { "stale" }, Models());
+			Assert.False(File.Exists(At("Hang.zip")));
 		}
 		finally
 		{
@@ -181,6 +192,15 @@ public class DownloadTests : IDisposable
 				held.Close();
 			hang.Stop();
 		}
+	}
+
+	[Fact]
+	public void FailedZipDownloadIsReported()
+	{
+		Job job = Run("Missing.zip");
+		Assert.Equal(1f, job.retCode);
+		Assert.Contains("404", job.logData);
+		Assert.Empty(Directory.GetFileSystemEntries(data));
 	}
 
 	[Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -142,18 +143,32 @@ public class LoadTests : IDisposable
 		Assert.Null(Load("none", out ht));
 	}
 
+	// Read with a culture whose decimal separator is a comma; Finger's vertices carry a w component.
 	[Fact]
 	public void ObjMarkerBecomesJointAndKeepsPartInPlace()
 	{
 		// Origin (1,0,0); (0,0,0), (1,2,0) and (1,0,3) lie at 1, 2 and 3: the Y, X and Z axes, so the
-		// joint is turned 90 degrees about z.
+		// joint is turned 90 degrees about z. Hand's joint, nested in Arm's, is at (1,3,0), not turned.
 		Write("arm.obj",
 			"o Arm.XYZObject", "v 1 0 0", "v 0 0 0", "v 1 2 0", "v 1 0 3", "usemtl m", "f 1 2 3 4",
-			"o Arm.Upper", "v 2 0 1", "v 3 0 1", "v 2 1 1", "f 5 6 7");
-		// ht outlives loads and keeps the first node of a name, so drop one left by another model.
+			"o Arm.Upper", "v 2 0 1", "v 3 0 1", "v 2 1 1", "f 5 6 7",
+			"o Arm.Hand.XYZObject", "v 1 3 0", "v 1 4 0", "v 3 3 0", "v 1 3 3", "f 8 9 10 11",
+			"o Arm.Hand.Finger", "v 2 3 0.5 1", "v 2.5 3 0.5 1", "v 2 4 0.5 1", "vn 0 0 1", "f 12//1 13//1 14//1");
+		// ht outlives loads and keeps the first node of a name, so drop those left by another model.
 		MyObjLoader.Instance.ht.Remove("Arm_rot");
+		MyObjLoader.Instance.ht.Remove("Hand_rot");
 		Hashtable ht;
-		GameObject root = Load("arm", out ht);
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		GameObject root;
+		try
+		{
+			root = Load("arm", out ht);
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 
 		Assert.Equal(1, root.transform.childCount);
 		Transform mov = root.transform.Find("Arm_mov");
@@ -164,14 +179,23 @@ public class LoadTests : IDisposable
 		Transform rot = mov.Find("Arm_rot");
 		Assert.Same(rot.gameObject, ht["Arm_rot"]);
 		Transform upper = rot.Find("Upper");
-		Assert.Equal(1, rot.childCount);
+		Assert.Equal(2, rot.childCount);
+		Near(new Vector3(2, 0, -1), World(upper, upper.GetComponent<MeshFilter>().mesh.vertices[0]));
 
-		Vector3[] world = Array.ConvertAll(upper.GetComponent<MeshFilter>().mesh.vertices, p => World(upper, p));
+		Transform hand = rot.Find("Hand_mov");
+		Transform handRot = hand.Find("Hand_rot");
+		Assert.Same(handRot.gameObject, ht["Hand_rot"]);
+		Near(new Vector3(1, 3, 0), World(hand, Vector3.zero));
+		Near(new Vector3(1, 3, 0), World(handRot, Vector3.zero));
+		Transform finger = handRot.Find("Finger");
+		Mesh mesh = finger.GetComponent<MeshFilter>().mesh;
+		Vector3[] world = Array.ConvertAll(mesh.vertices, p => World(finger, p));
 		Assert.Equal(3, world.Length);
-		foreach (Vector3 e in new[] { new Vector3(2, 0, -1), new Vector3(3, 0, -1), new Vector3(2, 1, -1) })
+		foreach (Vector3 e in new[] { new Vector3(2, 3, -0.5f), new Vector3(2.5f, 3, -0.5f), new Vector3(2, 4, -0.5f) })
 		{
 			Assert.Contains(world, p => IsNear(e, p));
 		}
+		Assert.All(mesh.normals, n => Near(new Vector3(0, 0, -1), finger.localToWorldMatrix.MultiplyVector(n)));
 	}
 
 	[Fact]
