@@ -207,17 +207,17 @@ public class Job : ThreadedJob
 				Debug.Log("Job: loadZip rejected zip name " + zipFileName);
 				return null;
 			}
-			// An existing zip of the same name is reused and not downloaded again.
-			if (!File.Exists(path + zipFileName))
-				readWebFile(url + "/" + zipFileName, path + zipFileName);
-			
 			try
 			{
+				// An existing zip of the same name is reused and not downloaded again.
+				if (!File.Exists(path + zipFileName))
+					readWebFile(url + "/" + zipFileName, path + zipFileName);
+			
 				dirFileName = Unzip(path, path + zipFileName);
 			}
 			catch (Exception)
 			{
-				// An unreadable zip is deleted, so that a later run downloads it again.
+				// A partial or unreadable zip is deleted, so that a later run downloads it again.
 				FileUtils.DeleteFile(path, string.Empty, zipFileName);
 				throw;
 			}
@@ -330,8 +330,6 @@ public class Job : ThreadedJob
 		catch (Exception ex)
 		{
 			Debug.Log("readWebFile Exception " + ex.Message);
-			// A partial file is not left behind to be unzipped or reused.
-			File.Delete(destinationFileName);
 			throw;
 		}
 	}//end readWebFile
