@@ -3,7 +3,7 @@ using System.Collections;
 public class CVParamsWriter
 {
 	internal int lineNum = 0;
-	internal ArrayList lines_Renamed = new ArrayList();
+	internal ArrayList storedLines = new ArrayList();
 	internal string paramsName = "none";
 	internal string data = string.Empty;
 
@@ -20,7 +20,7 @@ public class CVParamsWriter
 	public void println(string s)
 	{
 		s = data + s;
-		lines_Renamed.Insert(lineNum, s);
+		storedLines.Insert(lineNum, s);
 		lineNum++;
 		data = string.Empty;
 	}
@@ -37,10 +37,10 @@ public class CVParamsWriter
 	/// </summary>
 	public string[] lines()
 	{
-		string[] lines = new string[lines_Renamed.Count];
-		for (int i = 0; i < lines_Renamed.Count; i++)
+		string[] lines = new string[storedLines.Count];
+		for (int i = 0; i < storedLines.Count; i++)
 		{
-			lines[i] = ((string)lines_Renamed[i]);
+			lines[i] = ((string)storedLines[i]);
 		}
 		return lines;
 	}
