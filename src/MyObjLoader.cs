@@ -13,7 +13,7 @@ public class MyObjLoader
     private Hashtable htNames;
     public Hashtable ht = new Hashtable();
     /// <summary>
-    /// Read both while parsing and in getRotMatrix2, so it must keep the same value from loading
+    /// Read both while parsing and in getRotMatrix, so it must keep the same value from loading
     /// through organizeModel.
     /// </summary>
     public static bool convertLeftHanded = true;
@@ -307,7 +307,7 @@ public class MyObjLoader
             {
                 MeshFilter mf = t.gameObject.GetComponent<MeshFilter>();
                 Vector3[] adjVert = mf.sharedMesh.vertices;
-                Matrix4x4 m = getRotMatrix2(adjVert);
+                Matrix4x4 m = getRotMatrix(adjVert);
                 Vector3 p1 = m.GetColumn(3);
                 Quaternion q1 = QuaternionFromMatrix(m);
                 Vector3 hh = new Vector3(1, 1, 1);
@@ -444,7 +444,7 @@ public class MyObjLoader
     /// axis, the middle one X and the farthest Z. Example: origin (0,0,0) with (0,1,0), (2,0,0) and
     /// (0,0,3) gives X (1,0,0), Y (0,1,0), Z (0,0,1) and position (0,0,0).
     /// </summary>
-    private Matrix4x4 getRotMatrix2(Vector3[] adjVert1)
+    private Matrix4x4 getRotMatrix(Vector3[] adjVert1)
     {
 
         Vector3[] adjVert = new Vector3[4];
