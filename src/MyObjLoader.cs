@@ -103,7 +103,6 @@ public class MyObjLoader
         i = go.transform.childCount;
         Transform[] tt = new Transform[i];
         string[] tnames = new string[i];
-        GameObject ob = null;
         string name = null;
         Transform parent = null;
         ArrayList movs = new ArrayList();
@@ -112,13 +111,12 @@ public class MyObjLoader
             tt[j] = go.transform.GetChild(j);
             tnames[j] = tt[j].gameObject.name;
             int p = tnames[j].IndexOf(".XYZObject");
-            int p1 = tnames[j].IndexOf(".");
             // p > 0 requires text before the tag, so a name that starts with ".XYZObject" is not a
             // marker.
             if (p > 0)
             {
                 name = tnames[j].Substring(0, p);
-                parent = tt[j] as Transform;
+                parent = tt[j];
                 parent.name = name;
                 movs.Add(parent);
             };
@@ -160,7 +158,6 @@ public class MyObjLoader
         {
             parent = movs[j] as Transform;
 
-            Transform tr = parent as Transform;
             for (int j1 = 0; j1 < lm[j].Count; j1++)
             {
                 (lm[j][j1] as Transform).parent = parent;
@@ -219,7 +216,7 @@ public class MyObjLoader
             {
                 ht.Add(ob.name, ob);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -276,7 +273,7 @@ public class MyObjLoader
                 {
                     ht.Add(ob.name, ob);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -326,7 +323,6 @@ public class MyObjLoader
 
     private void transformObjMesh(Matrix4x4 m, GameObject go)
     {
-        Transform t = go.transform;
         MeshFilter mf = go.GetComponent<MeshFilter>();
         if (mf != null)
         {
@@ -387,7 +383,6 @@ public class MyObjLoader
         // Strips the renderer and mesh from every _mov node, leaving it as a bare pivot. Other
         // nodes only get their bounds recomputed, because transformGO moved their vertices.
         Transform t = go.transform;
-        string str = go.name;
         if (go.name.IndexOf("_mov") >= 0)
         {   //remove renderer
             if (go.GetComponent<Renderer>() != null)
@@ -398,7 +393,7 @@ public class MyObjLoader
                 GameObject.DestroyImmediate(go.GetComponent<Renderer>());
             }
         }
-        MeshFilter mf = (MeshFilter)go.GetComponent(typeof(MeshFilter));
+        MeshFilter mf = go.GetComponent<MeshFilter>();
         if (mf != null && mf.sharedMesh != null)
             mf.sharedMesh.RecalculateBounds();
         if (go.name.IndexOf("_mov") >= 0)
@@ -477,10 +472,9 @@ public class MyObjLoader
             }
         }
         Vector3 v3X, v3Y, v3Z, v3Pos;
-        float[][] ScaleOrientation = null;
         Matrix4x4 m = new Matrix4x4();
         m.m00 = 1; m.m01 = 0; m.m02 = 0; m.m03 = 0;
-        m.m10 = 0; m.m11 = 1; m.m12 = 0; m.m03 = 0;
+        m.m10 = 0; m.m11 = 1; m.m12 = 0; m.m13 = 0;
         m.m20 = 0; m.m21 = 0; m.m22 = 1; m.m23 = 0;
         m.m30 = 0; m.m31 = 0; m.m32 = 0; m.m33 = 1;
         if (adjVert.Length != 4)
@@ -488,7 +482,6 @@ public class MyObjLoader
             Debug.Log("MyOBJLoader:getRotMatrix: wrong vertexx number in XYZObject ");
             return m;
         }
-        float[] d = new float[3];
         int i0 = getCoordIndex(adjVert[0], adjVert[1], adjVert[2], adjVert[3]);
         if (i0 < 0)
         {
@@ -497,7 +490,7 @@ public class MyObjLoader
         }
         // Moves the origin vertex to slot 0 so getDist measures from it.
         Vector3 pp; pp = adjVert[0]; adjVert[0] = adjVert[i0]; adjVert[i0] = pp;
-        d = getDist(adjVert[0], adjVert[1], adjVert[2], adjVert[3]);
+        float[] d = getDist(adjVert[0], adjVert[1], adjVert[2], adjVert[3]);
         float temp = 0;
         // Three compare-and-swap steps sort the distances ascending. Each step swaps the matching
         // vertices too, so adjVert[1..3] stay paired with d[0..2].
@@ -565,16 +558,9 @@ public class MyObjLoader
     private float[] getDist(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3)
     {
         float[] d = new float[3];
-        Vector3 cv1;
-        Vector3 cv2;
-        cv1 = new Vector3();
-        cv2 = new Vector3();
-        cv1 = p0; cv1 = cv1 - p1; cv2 = cv1;
-        d[0] = cv2.magnitude;
-        cv1 = p0; cv1 = cv1 - p2; cv2 = cv1;
-        d[1] = cv2.magnitude;
-        cv1 = p0; cv1 = cv1 - p3; cv2 = cv1;
-        d[2] = cv2.magnitude;
+        d[0] = (p0 - p1).magnitude;
+        d[1] = (p0 - p2).magnitude;
+        d[2] = (p0 - p3).magnitude;
         return d;
     }
 
@@ -587,16 +573,9 @@ public class MyObjLoader
     {
         float[] d = new float[3];
         float temp = 0;
-        Vector3 cv1;
-        Vector3 cv2;
-        cv1 = new Vector3();
-        cv2 = new Vector3();
-        cv1 = p0; cv1 = cv1 - p1; cv2 = cv1;
-        d[0] = cv2.magnitude;
-        cv1 = p0; cv1 = cv1 - p2; cv2 = cv1;
-        d[1] = cv2.magnitude;
-        cv1 = p0; cv1 = cv1 - p3; cv2 = cv1;
-        d[2] = cv2.magnitude;
+        d[0] = (p0 - p1).magnitude;
+        d[1] = (p0 - p2).magnitude;
+        d[2] = (p0 - p3).magnitude;
         if (d[0] > d[1])
         {
             temp = d[1]; d[1] = d[0]; d[0] = temp;
