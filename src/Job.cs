@@ -53,11 +53,11 @@ public class Job : ThreadedJob
 			int j = url.LastIndexOf("/");
 			// A URL that starts with its only slash has no host part, so the job gives up.
 			if (j == 0) return;
-			string urx = string.Empty;
+			string baseUrl = string.Empty;
 			string zipName = string.Empty;
 			if (j > 0)
 			{
-				urx = url.Substring(0, j);
+				baseUrl = url.Substring(0, j);
 				zipFileName = url.Substring(j + 1);
 				Debug.Log("url=" + url + " zipName=" + zipFileName);
 			}
@@ -66,7 +66,7 @@ public class Job : ThreadedJob
 			string ending = zipFileName.Substring(zipFileName.Length - 4).ToLower();
 			if (ending == ".zip")
 			{
-				loadZip(urx, zipFileName);
+				loadZip(baseUrl, zipFileName);
 				retCode = 0;
 			}
 			else if (ending == ".lst")
@@ -108,12 +108,12 @@ public class Job : ThreadedJob
 
                             if (j > 0)
 								{
-									urx = words[0].Substring(0, j);
+									baseUrl = words[0].Substring(0, j);
 									zipName = words[0].Substring(j + 1);
-									Debug.Log("loading url1=" + urx + " zipName1=" + zipName);
+									Debug.Log("loading url1=" + baseUrl + " zipName1=" + zipName);
 									try
 									{
-										zipFileCont = loadZip(urx, zipName);
+										zipFileCont = loadZip(baseUrl, zipName);
 									}
 									catch (Exception err)
 									{
@@ -161,17 +161,17 @@ public class Job : ThreadedJob
 								    // the first line of that folder's params.txt.
 								    if ((pathInd > 0) && (words.Length == 3) && (dir != null)){
 										Debug.Log("==== modifying params for dirName=" + dir);
-										string[] lins = FileUtils.ReadAllLines(path,dir,"params.txt");
-									    if (lins == null) { 
+										string[] paramLines = FileUtils.ReadAllLines(path,dir,"params.txt");
+									    if (paramLines == null) { 
 											Debug.Log("param lines is null for " + path + dir); 
 											continue;
 										}
-										string[] lins1  = new string[lins.Length + 1];
-										for (int l = 0; l < lins.Length;l++) {
-											lins1[l + 1] = lins[l];
+										string[] prependedLines  = new string[paramLines.Length + 1];
+										for (int l = 0; l < paramLines.Length;l++) {
+											prependedLines[l + 1] = paramLines[l];
 										}
-										lins1[0] = words[1] + " " + words[2];
-										FileUtils.WriteAllLines(path,dir,"params.txt",lins1);
+										prependedLines[0] = words[1] + " " + words[2];
+										FileUtils.WriteAllLines(path,dir,"params.txt",prependedLines);
 
 								} 
 			
@@ -195,7 +195,7 @@ public class Job : ThreadedJob
 	private string[] loadZip(string url, string zipFileName)
 	{
 
-		string[] dirFileName = null;
+		string[] fileNames = null;
 
 		string ending = zipFileName.Substring(zipFileName.Length - 4).ToLower();
 		if (ending == ".zip")
@@ -213,7 +213,7 @@ public class Job : ThreadedJob
 				if (!File.Exists(path + zipFileName))
 					readWebFile(url + "/" + zipFileName, path + zipFileName);
 			
-				dirFileName = Unzip(path, path + zipFileName);
+				fileNames = Unzip(path, path + zipFileName);
 			}
 			catch (Exception)
 			{
@@ -222,8 +222,8 @@ public class Job : ThreadedJob
 				throw;
 			}
 
-			if (dirFileName!=null) Debug.Log("Job: loadZip ret dirFileName=" + dirFileName.Length);
-			if (dirFileName == null) Debug.Log("Job: loadZip ret dirFileName is null");
+			if (fileNames!=null) Debug.Log("Job: loadZip ret fileNames=" + fileNames.Length);
+			if (fileNames == null) Debug.Log("Job: loadZip ret fileNames is null");
 
 			try
 			{
@@ -237,7 +237,7 @@ public class Job : ThreadedJob
 			}
 		}
 
-		return dirFileName;
+		return fileNames;
 
 	}//end loadZip
 
