@@ -149,9 +149,9 @@ public class CamStickControl : MonoBehaviour
 		if (!GetComponent<Camera>().enabled) return;
 
 
-		float aspectRatio = (float)Screen.width / (float)Screen.height;
+		float aspectRatio = (float)Screen.width / Screen.height;
 
-		float newAspectRatio = (float)Screen.height / (float)Screen.width;
+		float newAspectRatio = (float)Screen.height / Screen.width;
 
 
 		// The stick camera always renders square; the viewport rect below supplies the screen
