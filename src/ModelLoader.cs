@@ -8,7 +8,7 @@ public class ModelLoader
 {
 
 
-	private long tm = 0, tm1 = 0;
+	private long startTicks = 0, lastTicks = 0;
 
 	public Hashtable ht;
 
@@ -22,23 +22,23 @@ public class ModelLoader
 
 	public void startTimer()
 	{
-		tm = DateTime.Now.Ticks;
-		tm1 = tm;
+		startTicks = DateTime.Now.Ticks;
+		lastTicks = startTicks;
 	}
 
 	public float getDeltaTime()
 	{
 		// Ticks are 100 ns, so 10,000,000 ticks make one second. The reference point resets on
 		// every call, so each value covers the time since the previous call.
-		float rt = ((DateTime.Now.Ticks - tm1) / 10000000.0f);
-		tm1 = DateTime.Now.Ticks;
+		float rt = ((DateTime.Now.Ticks - lastTicks) / (float)TimeSpan.TicksPerSecond);
+		lastTicks = DateTime.Now.Ticks;
 		return rt;
 	}
 
 
 	public float getTotalTime()
 	{
-		float rt = ((DateTime.Now.Ticks - tm) / 10000000.0f);
+		float rt = ((DateTime.Now.Ticks - startTicks) / (float)TimeSpan.TicksPerSecond);
 		startTimer();
 		return rt;
 	}
