@@ -178,9 +178,11 @@ public class MyObjLoader
         int p = go.name.IndexOf("_mov");
         if (p > 0)
         { //insert new node
+            // go's transform does not change below, so its world pose serves _rot and _empty alike.
+            Matrix4x4 world = go.transform.localToWorldMatrix;
             GameObject ob = new GameObject();
-            ob.transform.localPosition = go.transform.localToWorldMatrix.GetColumn(3);
-            ob.transform.localRotation = QuaternionFromMatrix(go.transform.localToWorldMatrix);
+            ob.transform.localPosition = world.GetColumn(3);
+            ob.transform.localRotation = QuaternionFromMatrix(world);
             ob.transform.localScale = go.transform.localScale;
             ob.name = go.name.Substring(0, p) + "_rot";
             //collect children from go
@@ -202,8 +204,8 @@ public class MyObjLoader
                 // A _mov node without children still gets an "_empty" placeholder under its _rot
                 // node.
                 GameObject c = new GameObject();
-                c.transform.localPosition = go.transform.localToWorldMatrix.GetColumn(3);
-                c.transform.localRotation = QuaternionFromMatrix(go.transform.localToWorldMatrix);
+                c.transform.localPosition = world.GetColumn(3);
+                c.transform.localRotation = QuaternionFromMatrix(world);
                 c.transform.localScale = go.transform.localScale;
                 c.transform.parent = ob.transform;
                 c.name = "_empty";
